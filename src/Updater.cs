@@ -26,7 +26,7 @@ public sealed class Release
 
 public sealed class Updater
 {
-    public const string Origin = "https://updates.example/downloads/";
+    public static readonly string Origin = Environment.GetEnvironmentVariable("HOLLOWARENA_ORIGIN") ?? "https://updates.example/downloads/";
     public readonly string Store;
     public readonly string Bundle;
     public readonly Action<string> Progress;
